@@ -1,0 +1,318 @@
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal partial class Module1
+{
+	private const int WSAEWOULDBLOCK = 10035;
+
+	private const uint HEAP_ZERO_MEMORY = 8u;
+
+	private const uint SND_MEMORY = 4u;
+
+	[DllImport("kernel32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void Sleep(uint p0);
+
+	[DllImport("ws2_32.dll", EntryPoint = "send", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int send(uint p0, sbyte* p1, int p2, int p3);
+
+	[DllImport("ws2_32.dll", EntryPoint = "WSACleanup", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern int WSACleanup();
+
+	[DllImport("ws2_32.dll", EntryPoint = "ioctlsocket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int ioctlsocket(uint p0, int p1, uint* p2);
+
+	[DllImport("ws2_32.dll", EntryPoint = "closesocket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern int closesocket(uint p0);
+
+	[DllImport("ws2_32.dll", EntryPoint = "connect", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int connect(uint p0, sockaddr* p1, int p2);
+
+	[DllImport("ws2_32.dll", EntryPoint = "gethostbyname", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe hostent* gethostbyname(sbyte* p0);
+
+	[DllImport("ws2_32.dll", EntryPoint = "inet_addr", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe uint inet_addr(sbyte* p0);
+
+	[DllImport("ws2_32.dll", EntryPoint = "htons", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern ushort htons(ushort p0);
+
+	[DllImport("ws2_32.dll", EntryPoint = "WSAGetLastError", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern int WSAGetLastError();
+
+	[DllImport("ws2_32.dll", EntryPoint = "socket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern uint socket(int p0, int p1, int p2);
+
+	[DllImport("ws2_32.dll", EntryPoint = "WSAStartup", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int WSAStartup(ushort p0, WSAData* p1);
+
+	[DllImport("ws2_32.dll", EntryPoint = "htonl", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern uint htonl(uint p0);
+
+	[DllImport("msvcrt.dll", EntryPoint = "strncpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
+
+	[DllImport("msvcrt.dll", EntryPoint = "strlen", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe uint strlen(sbyte* p0);
+
+	[DllImport("msvcrt.dll", EntryPoint = "memcpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+
+	[DllImport("msvcrt.dll", EntryPoint = "_invalid_parameter_noinfo", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void _invalid_parameter_noinfo();
+
+	[DllImport("winmm.dll", EntryPoint = "PlaySoundA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int PlaySoundA(sbyte* p0, HINSTANCE__* p1, uint p2);
+
+	[DllImport("kernel32.dll", EntryPoint = "HeapFree", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int HeapFree(void* p0, uint p1, void* p2);
+
+	[DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int CloseHandle(void* p0);
+
+	[DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe int ReadFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
+
+	[DllImport("kernel32.dll", EntryPoint = "GetFileSize", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe uint GetFileSize(void* p0, uint* p1);
+
+	[DllImport("kernel32.dll", EntryPoint = "CreateFileA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* CreateFileA(sbyte* p0, uint p1, uint p2, _SECURITY_ATTRIBUTES* p3, uint p4, uint p5, void* p6);
+
+	[DllImport("kernel32.dll", EntryPoint = "GetProcessHeap", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* GetProcessHeap();
+
+	[DllImport("kernel32.dll", EntryPoint = "HeapAlloc", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe void* HeapAlloc(void* p0, uint p1, uint p2);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe sbyte* stringCStr(std.ac* str);
+
+	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe std.ac* stringAssign(std.ac* str, sbyte* value);
+
+	internal static unsafe int sendAll(uint sock, sbyte* data, int bytes)
+	{
+		int sent = 0;
+		while (sent < bytes)
+		{
+			int n = send(sock, data + sent, bytes - sent, 0);
+			if (n < 0 && WSAGetLastError() == WSAEWOULDBLOCK)
+			{
+				continue;
+			}
+			if (n <= 0)
+			{
+				return n;
+			}
+			sent += n;
+		}
+		return (sent == bytes) ? sent : -1;
+	}
+
+	internal static void ClosePort(uint sock)
+	{
+		closesocket(sock);
+	}
+
+	internal static unsafe void initEncoder(sigverse.Encoder* encoder, sbyte* to, bool returnImmediate, double reachRadius)
+	{
+		short* flags = (short*)((byte*)encoder + 12);
+		*flags = 1;
+		if (returnImmediate)
+		{
+			*flags |= 2;
+		}
+		if (to != null)
+		{
+			stringAssign((std.ac*)((byte*)encoder + 16), to);
+		}
+		if (reachRadius >= 0.0)
+		{
+			*flags |= 4;
+			*(double*)((byte*)encoder + 48) = reachRadius;
+		}
+	}
+
+	internal static unsafe void initEncoder(sigverse.Encoder* encoder, sbyte* to, bool returnImmediate)
+	{
+		initEncoder(encoder, to, returnImmediate, -1.0);
+	}
+
+	internal static unsafe void setPacketLength(sigverse.Encoder* encoder, sbyte* data, ushort length)
+	{
+		sbyte* ptr = data + 2;
+		*(ushort*)ptr = htons(length);
+	}
+
+	internal static unsafe int getLength(sigverse.RawSoundHeader* header)
+	{
+		return *(int*)header;
+	}
+
+	internal static unsafe uint getSamplesPerSec(sigverse.RawSoundHeader* header)
+	{
+		return (uint)(*(int*)((byte*)header + 4));
+	}
+
+	internal static unsafe uint getAvgBytesPerSec(sigverse.RawSoundHeader* header)
+	{
+		return (uint)(*(int*)((byte*)header + 8));
+	}
+
+	internal static unsafe ushort getBitsPerSample(sigverse.RawSoundHeader* header)
+	{
+		return *(ushort*)((byte*)header + 12);
+	}
+
+	internal static unsafe sigverse.RawSoundHeader* getRawSoundHeader(sigverse.RawSound* sound)
+	{
+		return (sigverse.RawSoundHeader*)sound;
+	}
+
+	internal static unsafe int getDataLength(sigverse.RawSound* sound)
+	{
+		return *(int*)((byte*)sound + 16);
+	}
+
+	internal static unsafe sbyte* getData(sigverse.RawSound* sound)
+	{
+		return (sbyte*)(*(int*)((byte*)sound + 20));
+	}
+
+	internal static unsafe sbyte* getSoundMsg(sigverse.MessageEncoder* encoder, int seq, int* sz)
+	{
+		sbyte* ptr = (sbyte*)(*(int*)((byte*)encoder + 56));
+		ptr = pg((sigverse.Encoder*)encoder, ptr, seq);
+
+		std.ac* name = (std.ac*)((byte*)encoder + 64);
+		uint nameLength = (stringCStr(name) != null) ? strlen(stringCStr(name)) : 0u;
+		int value = (int)nameLength;
+		*(int*)ptr = (int)htonl((uint)value);
+		ptr += 4;
+		if (value > 0)
+		{
+			strncpy(ptr, stringCStr(name), (uint)value);
+			ptr += (value / 4 + 1) * 4;
+		}
+
+		std.eg* strings = (std.eg*)((byte*)encoder + 92);
+		uint count = vectorSize(strings);
+		*(int*)ptr = (int)htonl(count);
+		ptr += 4;
+		for (uint i = 0u; i < count; i++)
+		{
+			sbyte* str = stringCStr(vectorAt(strings, i));
+			uint strLength = (str != null) ? strlen(str) : 0u;
+			int len = (int)strLength;
+			*(int*)ptr = (int)htonl((uint)len);
+			ptr += 4;
+			if (len > 0)
+			{
+				strncpy(ptr, str, (uint)len);
+				ptr += (len / 4 + 1) * 4;
+			}
+		}
+
+		ptr = ph((sigverse.Encoder*)encoder, ptr);
+		sbyte* buffer = (sbyte*)(*(int*)((byte*)encoder + 56));
+		*sz = (int)(ptr - buffer);
+		setPacketLength((sigverse.Encoder*)encoder, buffer, (ushort)(*sz));
+		return buffer;
+	}
+
+	internal static unsafe int getDataLength(sigverse.SoundEncoder* encoder)
+	{
+		return getDataLength((sigverse.RawSound*)((byte*)encoder + 108));
+	}
+
+	internal static unsafe sbyte* getData(sigverse.SoundEncoder* encoder)
+	{
+		return getData((sigverse.RawSound*)((byte*)encoder + 108));
+	}
+
+	internal static unsafe uint vectorSize(std.eg* vector)
+	{
+		return (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 28);
+	}
+
+	internal static unsafe std.ac* vectorAt(std.eg* vector, uint pos)
+	{
+		if (pos >= vectorSize(vector))
+		{
+			_invalid_parameter_noinfo();
+		}
+		return (std.ac*)(*(int*)((byte*)vector + 12) + (int)(pos * 28u));
+	}
+
+	internal static unsafe bool setData(sigverse.RawSound* sound, sbyte* data, int datalen)
+	{
+		freeData(sound);
+		void* buffer = HeapAlloc(GetProcessHeap(), HEAP_ZERO_MEMORY, (uint)datalen);
+		*(int*)((byte*)sound + 20) = (int)buffer;
+		if (buffer == null)
+		{
+			return false;
+		}
+		memcpy(buffer, data, (uint)datalen);
+		*(int*)((byte*)sound + 16) = datalen;
+		return true;
+	}
+
+	internal static unsafe void freeData(sigverse.RawSound* sound)
+	{
+		if (*(int*)((byte*)sound + 20) != 0)
+		{
+			HeapFree(GetProcessHeap(), 0u, (void*)(*(int*)((byte*)sound + 20)));
+			*(int*)((byte*)sound + 20) = 0;
+			*(int*)((byte*)sound + 16) = 0;
+		}
+	}
+
+	internal static unsafe bool play(sigverse.RawSound* sound)
+	{
+		if (*(int*)((byte*)sound + 16) == 0)
+		{
+			return false;
+		}
+		return PlaySoundA((sbyte*)(*(int*)((byte*)sound + 20)), null, SND_MEMORY) != 0;
+	}
+
+	internal static unsafe sbyte* releaseBuffer(sigverse.Encoder* encoder)
+	{
+		sbyte* buffer = (sbyte*)(*(int*)((byte*)encoder + 56));
+		*(int*)((byte*)encoder + 56) = 0;
+		return buffer;
+	}
+
+	internal static unsafe int getPacketNum(sigverse.MessageEncoder* encoder)
+	{
+		return 1;
+	}
+}
