@@ -9,6 +9,10 @@ internal partial class Module1
 
 	private const uint SND_MEMORY = 4u;
 
+	private const ushort PACKET_START_MARK = 0xABCD;
+
+	private const ushort PACKET_END_MARK = 0xDCBA;
+
 	[DllImport("kernel32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void Sleep(uint p0);
@@ -109,13 +113,32 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* HeapAlloc(void* p0, uint p1, uint p2);
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe sbyte* stringCStr(std.ac* str);
+	internal static unsafe sbyte* stringCStr(std.ac* str)
+	{
+		if (*(int*)((byte*)str + 24) < 16)
+		{
+			return (sbyte*)((byte*)str + 4);
+		}
+		return (sbyte*)(*(int*)((byte*)str + 4));
+	}
 
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe std.ac* stringAssign(std.ac* str, sbyte* value);
+	internal static unsafe std.ac* stringAssign(std.ac* str, sbyte* value)
+	{
+		uint length = strlen(value);
+		if (length >= 16 && length > (uint)(*(int*)((byte*)str + 24)))
+		{
+			void* buffer = HeapAlloc(GetProcessHeap(), HEAP_ZERO_MEMORY, length + 1);
+			if (*(int*)((byte*)str + 24) >= 16)
+			{
+				HeapFree(GetProcessHeap(), 0u, (void*)(*(int*)((byte*)str + 4)));
+			}
+			*(int*)((byte*)str + 4) = (int)buffer;
+			*(int*)((byte*)str + 24) = (int)length;
+		}
+		memcpy(stringCStr(str), value, length + 1);
+		*(int*)((byte*)str + 20) = (int)length;
+		return str;
+	}
 
 	internal static unsafe int sendAll(uint sock, sbyte* data, int bytes)
 	{
@@ -169,6 +192,41 @@ internal partial class Module1
 	{
 		sbyte* ptr = data + 2;
 		*(ushort*)ptr = htons(length);
+	}
+
+	internal static unsafe sbyte* pg(sigverse.Encoder* encoder, sbyte* ptr, int seq)
+	{
+		*(ushort*)ptr = htons(PACKET_START_MARK);
+		*(ushort*)(ptr + 2) = 0;
+		*(int*)(ptr + 4) = (int)htonl((uint)seq);
+		short flags = *(short*)((byte*)encoder + 12);
+		*(ushort*)(ptr + 8) = htons((ushort)flags);
+		ptr += 10;
+
+		sbyte* to = stringCStr((std.ac*)((byte*)encoder + 16));
+		int len = (int)strlen(to);
+		*(int*)ptr = (int)htonl((uint)len);
+		ptr += 4;
+		if (len > 0)
+		{
+			strncpy(ptr, to, (uint)len);
+			ptr += (len / 4 + 1) * 4;
+		}
+
+		if ((flags & 4) != 0)
+		{
+			uint* radius = (uint*)((byte*)encoder + 48);
+			*(uint*)ptr = htonl(radius[1]);
+			*(uint*)(ptr + 4) = htonl(radius[0]);
+			ptr += 8;
+		}
+		return ptr;
+	}
+
+	internal static unsafe sbyte* ph(sigverse.Encoder* encoder, sbyte* ptr)
+	{
+		*(ushort*)ptr = htons(PACKET_END_MARK);
+		return ptr + 2;
 	}
 
 	internal static unsafe int getLength(sigverse.RawSoundHeader* header)
