@@ -215,9 +215,8 @@ internal partial class Module1
 
 		if ((flags & 4) != 0)
 		{
-			uint* radius = (uint*)((byte*)encoder + 48);
-			*(uint*)ptr = htonl(radius[1]);
-			*(uint*)(ptr + 4) = htonl(radius[0]);
+			*(uint*)ptr = htonl(*(uint*)((byte*)encoder + 52));
+			*(uint*)(ptr + 4) = htonl(*(uint*)((byte*)encoder + 48));
 			ptr += 8;
 		}
 		return ptr;
