@@ -13,9 +13,9 @@ internal static class Program
 		byte* encoder = stackalloc byte[116];
 		*(int*)(encoder + 56) = (int)Module1.HeapAlloc(heap, 8u, 65536u);
 		Module1.initEncoder((sigverse.Encoder*)encoder, (sbyte*)Marshal.StringToHGlobalAnsi(args[1]), false, double.Parse(args[2], CultureInfo.InvariantCulture));
-		Module1.stringAssign((std.ac*)(encoder + 64), (sbyte*)Marshal.StringToHGlobalAnsi(args[3]));
+		Module1.stringAssign((std.basic_string*)(encoder + 64), (sbyte*)Marshal.StringToHGlobalAnsi(args[3]));
 		int count = args.Length - 4;
-		std.ac* strings = (std.ac*)Module1.HeapAlloc(heap, 8u, (uint)(count * 28));
+		std.basic_string* strings = (std.basic_string*)Module1.HeapAlloc(heap, 8u, (uint)(count * 28));
 		for (int i = 0; i < count; i++)
 		{
 			Module1.stringAssign(strings + i, (sbyte*)Marshal.StringToHGlobalAnsi(args[4 + i]));

@@ -113,7 +113,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* HeapAlloc(void* p0, uint p1, uint p2);
 
-	internal static unsafe sbyte* stringCStr(std.ac* str)
+	internal static unsafe sbyte* stringCStr(std.basic_string* str)
 	{
 		if (*(int*)((byte*)str + 24) < 16)
 		{
@@ -122,7 +122,7 @@ internal partial class Module1
 		return (sbyte*)(*(int*)((byte*)str + 4));
 	}
 
-	internal static unsafe std.ac* stringAssign(std.ac* str, sbyte* value)
+	internal static unsafe std.basic_string* stringAssign(std.basic_string* str, sbyte* value)
 	{
 		uint length = strlen(value);
 		if (length >= 16 && length > (uint)(*(int*)((byte*)str + 24)))
@@ -174,7 +174,7 @@ internal partial class Module1
 		}
 		if (to != null)
 		{
-			stringAssign((std.ac*)((byte*)encoder + 16), to);
+			stringAssign((std.basic_string*)((byte*)encoder + 16), to);
 		}
 		if (reachRadius >= 0.0)
 		{
@@ -203,7 +203,7 @@ internal partial class Module1
 		*(ushort*)(ptr + 8) = htons((ushort)flags);
 		ptr += 10;
 
-		sbyte* to = stringCStr((std.ac*)((byte*)encoder + 16));
+		sbyte* to = stringCStr((std.basic_string*)((byte*)encoder + 16));
 		int len = (int)strlen(to);
 		*(int*)ptr = (int)htonl((uint)len);
 		ptr += 4;
@@ -268,7 +268,7 @@ internal partial class Module1
 		sbyte* ptr = (sbyte*)(*(int*)((byte*)encoder + 56));
 		ptr = pg((sigverse.Encoder*)encoder, ptr, seq);
 
-		std.ac* name = (std.ac*)((byte*)encoder + 64);
+		std.basic_string* name = (std.basic_string*)((byte*)encoder + 64);
 		uint nameLength = (stringCStr(name) != null) ? strlen(stringCStr(name)) : 0u;
 		int value = (int)nameLength;
 		*(int*)ptr = (int)htonl((uint)value);
@@ -279,7 +279,7 @@ internal partial class Module1
 			ptr += (value / 4 + 1) * 4;
 		}
 
-		std.eg* strings = (std.eg*)((byte*)encoder + 92);
+		std.vector* strings = (std.vector*)((byte*)encoder + 92);
 		uint count = vectorSize(strings);
 		*(int*)ptr = (int)htonl(count);
 		ptr += 4;
@@ -314,18 +314,18 @@ internal partial class Module1
 		return getData((sigverse.RawSound*)((byte*)encoder + 108));
 	}
 
-	internal static unsafe uint vectorSize(std.eg* vector)
+	internal static unsafe uint vectorSize(std.vector* vector)
 	{
 		return (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 28);
 	}
 
-	internal static unsafe std.ac* vectorAt(std.eg* vector, uint pos)
+	internal static unsafe std.basic_string* vectorAt(std.vector* vector, uint pos)
 	{
 		if (pos >= vectorSize(vector))
 		{
 			_invalid_parameter_noinfo();
 		}
-		return (std.ac*)(*(int*)((byte*)vector + 12) + (int)(pos * 28u));
+		return (std.basic_string*)(*(int*)((byte*)vector + 12) + (int)(pos * 28u));
 	}
 
 	internal static unsafe bool setData(sigverse.RawSound* sound, sbyte* data, int datalen)

@@ -3,12 +3,12 @@ using System.Runtime.InteropServices;
 namespace std
 {
 	[StructLayout(LayoutKind.Sequential, Size = 28)]
-	internal struct ac
+	internal struct basic_string
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
-	internal struct eg
+	internal struct vector
 	{
 	}
 }

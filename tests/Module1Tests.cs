@@ -49,8 +49,8 @@ public unsafe class Module1Tests
 		byte* buffer = Alloc(256u);
 		*(int*)(encoder + 56) = (int)buffer;
 		Module1.initEncoder((sigverse.Encoder*)encoder, Ansi("agentB"), false, 2.5);
-		Module1.stringAssign((std.ac*)(encoder + 64), Ansi("greet"));
-		std.ac* strings = (std.ac*)Alloc(56u);
+		Module1.stringAssign((std.basic_string*)(encoder + 64), Ansi("greet"));
+		std.basic_string* strings = (std.basic_string*)Alloc(56u);
 		Module1.stringAssign(strings, Ansi("abcd"));
 		Module1.stringAssign(strings + 1, Ansi("sixteen and more"));
 		*(int*)(encoder + 92 + 12) = (int)strings;
