@@ -194,7 +194,7 @@ internal partial class Module1
 		*(ushort*)ptr = htons(length);
 	}
 
-	internal static unsafe sbyte* pg(sigverse.Encoder* encoder, sbyte* ptr, int seq)
+	internal static unsafe sbyte* setHeader(sigverse.Encoder* encoder, sbyte* ptr, int seq)
 	{
 		*(ushort*)ptr = htons(PACKET_START_MARK);
 		*(ushort*)(ptr + 2) = 0;
@@ -222,7 +222,7 @@ internal partial class Module1
 		return ptr;
 	}
 
-	internal static unsafe sbyte* ph(sigverse.Encoder* encoder, sbyte* ptr)
+	internal static unsafe sbyte* setFooter(sigverse.Encoder* encoder, sbyte* ptr)
 	{
 		*(ushort*)ptr = htons(PACKET_END_MARK);
 		return ptr + 2;
@@ -266,7 +266,7 @@ internal partial class Module1
 	internal static unsafe sbyte* getSoundMsg(sigverse.MessageEncoder* encoder, int seq, int* sz)
 	{
 		sbyte* ptr = (sbyte*)(*(int*)((byte*)encoder + 56));
-		ptr = pg((sigverse.Encoder*)encoder, ptr, seq);
+		ptr = setHeader((sigverse.Encoder*)encoder, ptr, seq);
 
 		std.basic_string* name = (std.basic_string*)((byte*)encoder + 64);
 		uint nameLength = (stringCStr(name) != null) ? strlen(stringCStr(name)) : 0u;
@@ -297,7 +297,7 @@ internal partial class Module1
 			}
 		}
 
-		ptr = ph((sigverse.Encoder*)encoder, ptr);
+		ptr = setFooter((sigverse.Encoder*)encoder, ptr);
 		sbyte* buffer = (sbyte*)(*(int*)((byte*)encoder + 56));
 		*sz = (int)(ptr - buffer);
 		setPacketLength((sigverse.Encoder*)encoder, buffer, (ushort)(*sz));
