@@ -23,7 +23,7 @@ internal static class Program
 		*(int*)(encoder + 92 + 12) = (int)strings;
 		*(int*)(encoder + 92 + 16) = (int)(strings + count);
 		int size;
-		sbyte* packet = Module1.getSoundMsg((sigverse.MessageEncoder*)encoder, 1, &size);
+		sbyte* packet = Module1.getPacket((sigverse.MessageEncoder*)encoder, 1, &size);
 		byte[] bytes = new ReadOnlySpan<byte>(packet, size).ToArray();
 		Console.WriteLine($"packet: {size} bytes {Convert.ToHexString(bytes)}");
 

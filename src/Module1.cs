@@ -263,7 +263,7 @@ internal partial class Module1
 		return (sbyte*)(*(int*)((byte*)sound + 20));
 	}
 
-	internal static unsafe sbyte* getSoundMsg(sigverse.MessageEncoder* encoder, int seq, int* sz)
+	internal static unsafe sbyte* getPacket(sigverse.MessageEncoder* encoder, int seq, int* sz)
 	{
 		sbyte* ptr = (sbyte*)(*(int*)((byte*)encoder + 56));
 		ptr = setHeader((sigverse.Encoder*)encoder, ptr, seq);

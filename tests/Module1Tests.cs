@@ -43,7 +43,7 @@ public unsafe class Module1Tests
 	}
 
 	[Fact]
-	public void GetSoundMsgWritesHeaderMessageAndFooter()
+	public void GetPacketWritesHeaderMessageAndFooter()
 	{
 		byte* encoder = stackalloc byte[116];
 		byte* buffer = Alloc(256u);
@@ -57,7 +57,7 @@ public unsafe class Module1Tests
 		*(int*)(encoder + 92 + 16) = (int)(strings + 2);
 
 		int size;
-		sbyte* packet = Module1.getSoundMsg((sigverse.MessageEncoder*)encoder, 7, &size);
+		sbyte* packet = Module1.getPacket((sigverse.MessageEncoder*)encoder, 7, &size);
 
 		Assert.Equal((nint)buffer, (nint)packet);
 		Assert.Equal(Convert.FromHexString("ABCD0054" + "00000007" + "0005" + "00000006" + "6167656E74420000" + "4004000000000000"
@@ -76,7 +76,7 @@ public unsafe class Module1Tests
 		Module1.initEncoder((sigverse.Encoder*)encoder, null, true);
 
 		int size;
-		sbyte* packet = Module1.getSoundMsg((sigverse.MessageEncoder*)encoder, 1, &size);
+		sbyte* packet = Module1.getPacket((sigverse.MessageEncoder*)encoder, 1, &size);
 
 		Assert.Equal(Convert.FromHexString("ABCD0018" + "00000001" + "0003" + "00000000" + "00000000" + "00000000" + "DCBA"), Bytes(packet, size));
 	}
