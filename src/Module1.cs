@@ -190,26 +190,25 @@ internal partial class Module1
 
 	internal static unsafe void setPacketLength(sigverse.Encoder* encoder, sbyte* data, ushort length)
 	{
-		sbyte* ptr = data + 2;
-		*(ushort*)ptr = htons(length);
+		*(ushort*)(data + 2) = htons(length);
 	}
 
 	internal static unsafe sbyte* setHeader(sigverse.Encoder* encoder, sbyte* ptr, int seq)
 	{
 		*(ushort*)ptr = htons(PACKET_START_MARK);
 		*(ushort*)(ptr + 2) = 0;
-		*(int*)(ptr + 4) = (int)htonl((uint)seq);
+		*(uint*)(ptr + 4) = htonl((uint)seq);
 		short flags = *(short*)((byte*)encoder + 12);
 		*(ushort*)(ptr + 8) = htons((ushort)flags);
 		ptr += 10;
 
 		sbyte* to = stringCStr((std.basic_string*)((byte*)encoder + 16));
-		int len = (int)strlen(to);
-		*(int*)ptr = (int)htonl((uint)len);
+		uint len = strlen(to);
+		*(uint*)ptr = htonl(len);
 		ptr += 4;
 		if (len > 0)
 		{
-			strncpy(ptr, to, (uint)len);
+			strncpy(ptr, to, len);
 			ptr += (len / 4 + 1) * 4;
 		}
 
@@ -235,12 +234,12 @@ internal partial class Module1
 
 	internal static unsafe uint getSamplesPerSec(sigverse.RawSoundHeader* header)
 	{
-		return (uint)(*(int*)((byte*)header + 4));
+		return *(uint*)((byte*)header + 4);
 	}
 
 	internal static unsafe uint getAvgBytesPerSec(sigverse.RawSoundHeader* header)
 	{
-		return (uint)(*(int*)((byte*)header + 8));
+		return *(uint*)((byte*)header + 8);
 	}
 
 	internal static unsafe ushort getBitsPerSample(sigverse.RawSoundHeader* header)
@@ -270,30 +269,28 @@ internal partial class Module1
 
 		std.basic_string* name = (std.basic_string*)((byte*)encoder + 64);
 		uint nameLength = (stringCStr(name) != null) ? strlen(stringCStr(name)) : 0u;
-		int value = (int)nameLength;
-		*(int*)ptr = (int)htonl((uint)value);
+		*(uint*)ptr = htonl(nameLength);
 		ptr += 4;
-		if (value > 0)
+		if (nameLength > 0)
 		{
-			strncpy(ptr, stringCStr(name), (uint)value);
-			ptr += (value / 4 + 1) * 4;
+			strncpy(ptr, stringCStr(name), nameLength);
+			ptr += (nameLength / 4 + 1) * 4;
 		}
 
 		std.vector* strings = (std.vector*)((byte*)encoder + 92);
 		uint count = vectorSize(strings);
-		*(int*)ptr = (int)htonl(count);
+		*(uint*)ptr = htonl(count);
 		ptr += 4;
 		for (uint i = 0u; i < count; i++)
 		{
 			sbyte* str = stringCStr(vectorAt(strings, i));
 			uint strLength = (str != null) ? strlen(str) : 0u;
-			int len = (int)strLength;
-			*(int*)ptr = (int)htonl((uint)len);
+			*(uint*)ptr = htonl(strLength);
 			ptr += 4;
-			if (len > 0)
+			if (strLength > 0)
 			{
-				strncpy(ptr, str, (uint)len);
-				ptr += (len / 4 + 1) * 4;
+				strncpy(ptr, str, strLength);
+				ptr += (strLength / 4 + 1) * 4;
 			}
 		}
 
