@@ -15,11 +15,11 @@ internal partial class Module1
 
 	[DllImport("kernel32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern void Sleep(uint p0);
+	public static extern void Sleep(uint dwMilliseconds);
 
 	[DllImport("ws2_32.dll", EntryPoint = "send", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int send(uint p0, sbyte* p1, int p2, int p3);
+	public static extern unsafe int send(uint s, sbyte* buf, int len, int flags);
 
 	[DllImport("ws2_32.dll", EntryPoint = "WSACleanup", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -27,27 +27,27 @@ internal partial class Module1
 
 	[DllImport("ws2_32.dll", EntryPoint = "ioctlsocket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int ioctlsocket(uint p0, int p1, uint* p2);
+	public static extern unsafe int ioctlsocket(uint s, int cmd, uint* argp);
 
 	[DllImport("ws2_32.dll", EntryPoint = "closesocket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern int closesocket(uint p0);
+	public static extern int closesocket(uint s);
 
 	[DllImport("ws2_32.dll", EntryPoint = "connect", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int connect(uint p0, sockaddr* p1, int p2);
+	public static extern unsafe int connect(uint s, sockaddr* name, int namelen);
 
 	[DllImport("ws2_32.dll", EntryPoint = "gethostbyname", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe hostent* gethostbyname(sbyte* p0);
+	public static extern unsafe hostent* gethostbyname(sbyte* name);
 
 	[DllImport("ws2_32.dll", EntryPoint = "inet_addr", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe uint inet_addr(sbyte* p0);
+	public static extern unsafe uint inet_addr(sbyte* cp);
 
 	[DllImport("ws2_32.dll", EntryPoint = "htons", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern ushort htons(ushort p0);
+	public static extern ushort htons(ushort hostshort);
 
 	[DllImport("ws2_32.dll", EntryPoint = "WSAGetLastError", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -55,27 +55,27 @@ internal partial class Module1
 
 	[DllImport("ws2_32.dll", EntryPoint = "socket", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern uint socket(int p0, int p1, int p2);
+	public static extern uint socket(int af, int type, int protocol);
 
 	[DllImport("ws2_32.dll", EntryPoint = "WSAStartup", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int WSAStartup(ushort p0, WSAData* p1);
+	public static extern unsafe int WSAStartup(ushort wVersionRequested, WSAData* lpWSAData);
 
 	[DllImport("ws2_32.dll", EntryPoint = "htonl", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern uint htonl(uint p0);
+	public static extern uint htonl(uint hostlong);
 
 	[DllImport("msvcrt.dll", EntryPoint = "strncpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
+	public static extern unsafe sbyte* strncpy(sbyte* strDest, sbyte* strSource, uint count);
 
 	[DllImport("msvcrt.dll", EntryPoint = "strlen", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe uint strlen(sbyte* p0);
+	public static extern unsafe uint strlen(sbyte* str);
 
 	[DllImport("msvcrt.dll", EntryPoint = "memcpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+	public static extern unsafe void* memcpy(void* dest, void* src, uint count);
 
 	[DllImport("msvcrt.dll", EntryPoint = "_invalid_parameter_noinfo", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
@@ -83,27 +83,27 @@ internal partial class Module1
 
 	[DllImport("winmm.dll", EntryPoint = "PlaySoundA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int PlaySoundA(sbyte* p0, HINSTANCE__* p1, uint p2);
+	public static extern unsafe int PlaySoundA(sbyte* pszSound, HINSTANCE__* hmod, uint fdwSound);
 
 	[DllImport("kernel32.dll", EntryPoint = "HeapFree", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int HeapFree(void* p0, uint p1, void* p2);
+	public static extern unsafe int HeapFree(void* hHeap, uint dwFlags, void* lpMem);
 
 	[DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int CloseHandle(void* p0);
+	public static extern unsafe int CloseHandle(void* hObject);
 
 	[DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe int ReadFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
+	public static extern unsafe int ReadFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToRead, uint* lpNumberOfBytesRead, _OVERLAPPED* lpOverlapped);
 
 	[DllImport("kernel32.dll", EntryPoint = "GetFileSize", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe uint GetFileSize(void* p0, uint* p1);
+	public static extern unsafe uint GetFileSize(void* hFile, uint* lpFileSizeHigh);
 
 	[DllImport("kernel32.dll", EntryPoint = "CreateFileA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* CreateFileA(sbyte* p0, uint p1, uint p2, _SECURITY_ATTRIBUTES* p3, uint p4, uint p5, void* p6);
+	public static extern unsafe void* CreateFileA(sbyte* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTemplateFile);
 
 	[DllImport("kernel32.dll", EntryPoint = "GetProcessHeap", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -111,7 +111,7 @@ internal partial class Module1
 
 	[DllImport("kernel32.dll", EntryPoint = "HeapAlloc", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* HeapAlloc(void* p0, uint p1, uint p2);
+	public static extern unsafe void* HeapAlloc(void* hHeap, uint dwFlags, uint dwBytes);
 
 	internal static unsafe sbyte* stringCStr(std.basic_string* str)
 	{
